@@ -339,6 +339,28 @@ namespace BT60RSSI
             Count = 0;
             Lst_Cmd.Items.Clear();
 
+            //Mono: DataReceivedが発生しないので受信を監視する
+            if (Type.GetType("Mono.Runtime") != null)
+            {
+                new Thread(() =>
+                {
+                    while (this.IsDisposed == false)
+                    {
+                        try
+                        {
+                            if (serialPort.IsOpen && (serialPort.BytesToRead > 0))
+                            {
+                                serialPort_DataReceived(serialPort, null);
+                            }
+                        }
+                        catch (Exception)
+                        {
+                        }
+                        Thread.Sleep(5);
+                    }
+                }) { IsBackground = true }.Start();
+            }
+
             if (serialPort_Start(false))
             {
                 timer.Start();
@@ -883,7 +905,8 @@ namespace BT60RSSI
                 do
                 {
                     fRead = (byte)serialPort.BytesToRead;
-                    serialPort.Read(bytes, fLen, fRead);
+                    if (fRead > 0)
+                        serialPort.Read(bytes, fLen, fRead);
                     fLen += fRead;
                     System.Threading.Thread.Sleep(50);
                     
