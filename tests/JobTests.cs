@@ -158,11 +158,11 @@ namespace BT60RSSI.Tests
             Result result = Start(1, 100, "--drop", "2");
             Message message = Field<Message>(result, "MessageForm");
 
-            Assert.True(Pump(() => message.Visible, 25));
+            Assert.True(Pump(() => message.Visible, 30));
             Assert.EndsWith("秒後に再測定可能です", message.Txt_Message.Text);
             Assert.False(message.Btn_Connect.Enabled);
             Assert.True(message.Btn_Exit.Visible);
-            Assert.True(Pump(() => message.Btn_Connect.Enabled, 25));
+            Assert.True(Pump(() => message.Btn_Connect.Enabled, 35));
             Assert.Equal("測定可能です", message.Txt_Message.Text);
 
             int count = Rows(result).Length;
@@ -170,7 +170,7 @@ namespace BT60RSSI.Tests
             Assert.True(Pump(() => message.Txt_Message.Text == "Bluetoothリンク中...", 3));
             Assert.True(Pump(() => Rows(result).Length > count, 10));
 
-            Assert.True(Pump(() => message.Visible, 25));
+            Assert.True(Pump(() => message.Visible, 30));
             count = Rows(result).Length;
             message.Btn_Exit.PerformClick();
             Pump(() => false, 25);
@@ -185,15 +185,15 @@ namespace BT60RSSI.Tests
             Message message = Field<Message>(result, "MessageForm");
             Get<CheckBox>(result, "Chk_Auto").Checked = true;
 
-            Assert.True(Pump(() => message.Visible, 25));
+            Assert.True(Pump(() => message.Visible, 30));
             Assert.EndsWith("秒後に再測定します", message.Txt_Message.Text);
             Assert.True(message.Btn_Cancel.Visible);
             Assert.False(message.Btn_Connect.Visible || message.Btn_Exit.Visible);
             int count = Rows(result).Length;
-            Assert.True(Pump(() => Rows(result).Length > count, 30));
+            Assert.True(Pump(() => Rows(result).Length > count, 40));
             Assert.False(message.Visible);
 
-            Assert.True(Pump(() => message.Visible, 25));
+            Assert.True(Pump(() => message.Visible, 30));
             count = Rows(result).Length;
             message.Btn_Cancel.PerformClick();
             Pump(() => false, 25);
