@@ -1068,10 +1068,13 @@ namespace BT60RSSI
                         {
                             fRecv = Recv_OK;
                             fVersion = 477;
-                            Txt_Version.Text = "F/Wバージョン : 4.77";
+                            this.BeginInvoke((MethodInvoker)delegate
+                            {
+                                Txt_Version.Text = "F/Wバージョン : 4.77";
 
-                            Chk_Auto.Checked = false;
-                            Chk_Auto.Enabled = false;
+                                Chk_Auto.Checked = false;
+                                Chk_Auto.Enabled = false;
+                            });
 
                             ParentForm.fVersion = 477;
                             
@@ -1080,7 +1083,7 @@ namespace BT60RSSI
                         {
                             fRecv = Recv_OK;
                             fVersion = 615;
-                            Txt_Version.Text = "F/Wバージョン : 6.15";
+                            this.BeginInvoke((MethodInvoker)delegate { Txt_Version.Text = "F/Wバージョン : 6.15"; });
 
                             ParentForm.fVersion = 615;
                             
@@ -1089,7 +1092,7 @@ namespace BT60RSSI
                         {
                             fRecv = Recv_OK;
                             fVersion = 630;
-                            Txt_Version.Text = "F/Wバージョン : 6.30";
+                            this.BeginInvoke((MethodInvoker)delegate { Txt_Version.Text = "F/Wバージョン : 6.30"; });
 
                             ParentForm.fVersion = 630;
                         }
@@ -1104,7 +1107,7 @@ namespace BT60RSSI
                 fNumStart = 0;
                 if (RecvMessage.Length > fNumStart)
                 {
-                    Txt_Device.Text = "デバイス名    : " + RecvMessage;
+                    this.BeginInvoke((MethodInvoker)delegate { Txt_Device.Text = "デバイス名    : " + RecvMessage; });
                     fRecv = Recv_OK;
                 }
 
@@ -1116,7 +1119,7 @@ namespace BT60RSSI
                 fNumStart = 0;
                 if (RecvMessage.Length > fNumStart)
                 {
-                    Txt_Adrs.Text = "BTアドレス    : " + RecvMessage;
+                    this.BeginInvoke((MethodInvoker)delegate { Txt_Adrs.Text = "BTアドレス    : " + RecvMessage; });
                     fRecv = Recv_OK;
                 }
 

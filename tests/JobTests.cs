@@ -42,7 +42,9 @@ namespace BT60RSSI.Tests
         [Fact]
         public void Job2_ConnectShowsWhatTheDeviceSaid()
         {
+            Control.CheckForIllegalCrossThreadCalls = true;    // as under a debugger
             Result result = Start(1, 5, "--version", "4.77", "--name", "BT60TEST", "--address", "0016A4123456");
+            Assert.True(Pump(() => Rows(result).Length > 0, 5));
 
             SerialPort port = Field<SerialPort>(result, "serialPort");
             Assert.Equal(new object[] { 115200, 8, Parity.None, StopBits.One }, new object[] { port.BaudRate, port.DataBits, port.Parity, port.StopBits });
@@ -51,7 +53,6 @@ namespace BT60RSSI.Tests
             Assert.Equal("F/Wバージョン : 4.77", Get<TextBox>(result, "Txt_Version").Text);
             Assert.False(Get<CheckBox>(result, "Chk_Auto").Checked);
             Assert.False(Get<CheckBox>(result, "Chk_Auto").Enabled);
-            Assert.True(Pump(() => Rows(result).Length > 0, 5));
         }
 
         [Fact]
@@ -210,6 +211,7 @@ namespace BT60RSSI.Tests
         public void Dispose()
         {
             answerer.Stop();
+            Control.CheckForIllegalCrossThreadCalls = false;
             foreach (Form form in Application.OpenForms.Cast<Form>().Where(form => !form.IsDisposed).ToList())
             {
                 form.Close();
