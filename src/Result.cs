@@ -508,7 +508,7 @@ namespace BT60RSSI
                 Btn_Close.Enabled = false;
 
                 //コマンドモード開始 cmd=$$$
-                fRecv = 1;
+                fRecv = Recv_NG;
 
                 //受信バッファクリア
                 serialPort.DiscardInBuffer();
@@ -777,7 +777,7 @@ namespace BT60RSSI
                 string status = string.Format("通信エラー : {0:D}", fSend);
                 this.Lst_Cmd.Items.Add(status);
 
-                if (fSend == 0)
+                if (fSend == Send_CmdModeStart)
                 {
                     string MSG;
                     
@@ -919,11 +919,11 @@ namespace BT60RSSI
                         break;
                     }
 
-                } while (fSend != 255);
+                } while (fSend != Send_xxxxx);
 
 
 
-                fRecv = 1;
+                fRecv = Recv_NG;
                 string RecvMessage;
                 RecvMessage = System.Text.Encoding.GetEncoding("shift_jis").GetString(bytes);
 
