@@ -464,7 +464,7 @@ namespace BT60RSSI
         private bool serialPort_Start(bool fClose)
         {
             int fleBT60comNo;
-            int loop;
+            int fleBT60comEnd;
             string fleBT60ComPort;
 
             int fLenRecTimeout = 300;
@@ -489,8 +489,8 @@ namespace BT60RSSI
             fleBT60comNo = strComPort.IndexOf("(");
             if(fleBT60comNo > 0) {
                 fleBT60ComPort = strComPort.Substring(fleBT60comNo, strComPort.Length - fleBT60comNo);
-                loop = strComPort.IndexOf(")");
-                fleBT60ComPort = strComPort.Substring(fleBT60comNo + 1, loop - fleBT60comNo - 1);
+                fleBT60comEnd = strComPort.IndexOf(")");
+                fleBT60ComPort = strComPort.Substring(fleBT60comNo + 1, fleBT60comEnd - fleBT60comNo - 1);
             }
             serialPort.PortName = fleBT60ComPort;
 
