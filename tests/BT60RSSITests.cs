@@ -14,7 +14,7 @@ using Xunit;
 namespace BT60RSSI.Tests
 {
     // Each test starts the REX-BT60 stand-in (stubs/rex_bt60.py) and the main window, as a user does.
-    public class JobTests : IDisposable
+    public class BT60RSSITests : IDisposable
     {
         const string Port = "/dev/ttyUSB_BT60";
         static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../"));
@@ -27,7 +27,7 @@ namespace BT60RSSI.Tests
         string[] rowsAtDialog;
 
         [Fact]
-        public void Job1_StartHandsTheSettingsToTheResultWindow()
+        public void StartHandsTheSettingsToTheResultWindow()
         {
             Result result = Start(2, 5);
 
@@ -40,7 +40,7 @@ namespace BT60RSSI.Tests
         }
 
         [Fact]
-        public void Job2_ConnectShowsWhatTheDeviceSaid()
+        public void ConnectShowsWhatTheDeviceSaid()
         {
             Control.CheckForIllegalCrossThreadCalls = true;    // as under a debugger
             Result result = Start(1, 5, "--version", "4.77", "--name", "BT60TEST", "--address", "0016A4123456");
@@ -56,7 +56,7 @@ namespace BT60RSSI.Tests
         }
 
         [Fact]
-        public void Job2_SilentPortGivesTheErrorDialogAndTheMainWindowBack()
+        public void SilentPortGivesTheErrorDialogAndTheMainWindowBack()
         {
             answers.Enqueue("OK");
             Result result = Start(1, 5, "--silent");
@@ -68,7 +68,7 @@ namespace BT60RSSI.Tests
         }
 
         [Fact]
-        public void Job2_UnknownVersionFailsTheSetUp()
+        public void UnknownVersionFailsTheSetUp()
         {
             Result result = Start(1, 5, "--version", "5.00");
 
@@ -80,7 +80,7 @@ namespace BT60RSSI.Tests
         }
 
         [Fact]
-        public void Job3_MeasureListsTheValuesWithMaxAndMin()
+        public void MeasureListsTheValuesWithMaxAndMin()
         {
             answers.Enqueue("OK");
             Result result = Start(1, 3, "250", "228", "240");
@@ -103,7 +103,7 @@ namespace BT60RSSI.Tests
         }
 
         [Fact]
-        public void Job4_StopEndsTheMeasurement()
+        public void StopEndsTheMeasurement()
         {
             Result result = Start(1, 100);
             Assert.True(Pump(() => Rows(result).Length >= 2, 10));
@@ -119,9 +119,9 @@ namespace BT60RSSI.Tests
         }
 
         [Fact]
-        public void Job5_SaveWritesTheRowsAndTheDeviceLines()
+        public void SaveWritesTheRowsAndTheDeviceLines()
         {
-            string file = Path.Combine(Path.GetTempPath(), "bt60rssi-job5.csv");
+            string file = Path.Combine(Path.GetTempPath(), "bt60rssi-save.csv");
             File.Delete(file);
             Result result = Start(1, 100, "250", "228");
             Assert.True(Pump(() => Rows(result).Length >= 2, 10));
@@ -136,7 +136,7 @@ namespace BT60RSSI.Tests
         }
 
         [Fact]
-        public void Job6_CloseAsksWhenUnsavedAndShowsTheMainWindow()
+        public void CloseAsksWhenUnsavedAndShowsTheMainWindow()
         {
             Result result = Start(1, 100);
             Click(result, "Btn_Stop");
@@ -154,7 +154,7 @@ namespace BT60RSSI.Tests
         }
 
         [Fact]
-        public void Job7_LinkLostManualReconnectsOnConnect()
+        public void LinkLostManualReconnectsOnConnect()
         {
             Result result = Start(1, 100, "--drop", "2");
             Message message = Field<Message>(result, "MessageForm");
@@ -180,7 +180,7 @@ namespace BT60RSSI.Tests
         }
 
         [Fact]
-        public void Job8_LinkLostAutomaticReconnectsByItself()
+        public void LinkLostAutomaticReconnectsByItself()
         {
             Result result = Start(1, 100, "--drop", "2");
             Message message = Field<Message>(result, "MessageForm");
@@ -202,7 +202,7 @@ namespace BT60RSSI.Tests
             Assert.Equal(count, Rows(result).Length);
         }
 
-        public JobTests()
+        public BT60RSSITests()
         {
             answerer.Tick += Answer;
             answerer.Start();
@@ -250,7 +250,7 @@ namespace BT60RSSI.Tests
                 if (fileName == null)
                 {
                     dialogs.Add(Field<string>(dialog, "msgbox_text"));
-                    rowsAtDialog = Application.OpenForms.OfType<Result>().Select(Rows).FirstOrDefault();
+                    rowsAtDialog = Application.OpenForms.OfType<Result>().Where(form => !form.IsDisposed).Select(Rows).FirstOrDefault();
                 }
                 if (answer == null)
                 {
