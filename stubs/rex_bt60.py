@@ -3,7 +3,7 @@
 
 It opens a pseudo-terminal, links its slave side to PATH (e.g. /dev/ttyUSB_BT60, so that
 Mono's SerialPort.GetPortNames lists it) and keeps that side open itself, so that the program
-may close and reopen the port. It answers the command set in shared/JOBS.md: $$$ enters
+may close and reopen the port. It answers the adapter's command set: $$$ enters
 command mode (CMD), + toggles echo, V, GN and GB tell version, name and address, L toggles
 RSSI reporting, --- leaves command mode (END), anything else is answered with ?. While
 reporting is on it sends RSSI=xx,yy once a second, xx taking the given values in turn.
